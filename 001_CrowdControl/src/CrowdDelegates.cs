@@ -1,0 +1,6 @@
+namespace CrowdControl
+{
+    public class CrowdDelegates
+    {
+    }
+}
