@@ -1426,8 +1426,8 @@ namespace ExampleScript
 					? available
 					: true;
 				CrowdControl.CrowdStatus.Status statusType = effectiveAvailable
-					? CrowdControl.CrowdStatus.Status.STATUS_EFFECT_AVAILABLE
-					: CrowdControl.CrowdStatus.Status.STATUS_EFFECT_UNAVAILABLE;
+					? CrowdControl.CrowdStatus.Status.STATUS_AVAILABLE
+					: CrowdControl.CrowdStatus.Status.STATUS_UNAVAILABLE;
 
 				bool prev;
 				if (force || !lastMissionEffectAvailable.TryGetValue(code, out prev) || prev != effectiveAvailable)
@@ -2471,7 +2471,7 @@ namespace ExampleScript
 		}
 		public static CrowdControl.CrowdResponse ChangeModel(CrowdControl.ControlClient client, CrowdControl.CrowdRequest req)
 		{
-            CrowdControl.CrowdResponse.Status status = CrowdControl.CrowdResponse.Status.STATUS_SUCCESS;
+            CrowdControl.CrowdResponse.Status status = CrowdControl.CrowdResponse.Status.STATUS_SUCCESS_ONESHOT;
 			string message = "";
 
 			uint[] gangpeds = new uint[] { 1944593012u, 1225208808u, 3728088421u, 1038525765u, 2587765243u, 3325503199u, 4172177293u, 1407031519u, 2070393450u, 3663302844u };
