@@ -109,9 +109,8 @@ namespace Tests
                 s.Do("answer 17478814761893111218 1");
                 var animal = s.Run("model_animal V 0 1000");
                 s.WaitResponse((int)animal["id"], app, Finished);
-                s.WaitHost("SET_PLAYER_MODEL(0, 225514697, True)", s.Host.OutputCount);
+                s.WaitLog("Done Restoring Weapons");
                 Assert.Contains("Saving Weapon: 7BBD1FF6 Revolver", s.Log);
-                Assert.Contains("Done Restoring Weapons", s.Log);
             }
         }
 

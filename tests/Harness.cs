@@ -48,7 +48,18 @@ namespace Tests
 
         public string LogPath => Path.Combine(Root, "CrowdControl.log");
 
-        public string Log => File.ReadAllText(LogPath);
+        /// <summary>The log beside the scripts folder, read while the mod may be writing it.</summary>
+        public string Log
+        {
+            get
+            {
+                using (var stream = new FileStream(LogPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+                using (var reader = new StreamReader(stream))
+                    return reader.ReadToEnd();
+            }
+        }
+
+        public void WaitLog(string text) => Assert.True(SpinWait.SpinUntil(() => Log.Contains(text), 8000), "never logged: " + text);
 
         public void StartApp()
         {
