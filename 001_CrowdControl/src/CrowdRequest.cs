@@ -10,8 +10,6 @@ namespace CrowdControl
     /// </summary>
     public class CrowdRequest
     {
-        public const int TYPE_TEST = 0;
-        public const int TYPE_START = 1;
         public const int TYPE_STOP = 2;
         public const int TYPE_KEEPALIVE = 255;
 
