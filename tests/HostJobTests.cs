@@ -43,12 +43,9 @@ namespace Tests
                 Assert.Contains("drawn: [CC] Some effects unavailable in missions", frame);
                 Assert.Contains("drawn: In mission: TRUE", frame);
                 Assert.Contains("drawn: >>> CC REPORTING: cutscene <<<", frame);
-                Assert.True(SpinWaitForPrimedFrame(s), "text-pool priming draws");
+                Assert.True(System.Threading.SpinWait.SpinUntil(() => !s.Frame().Contains("text-pool draws: 0"), 2000), "text-pool priming draws");
             }
         }
-
-        private static bool SpinWaitForPrimedFrame(Session s) =>
-            System.Threading.SpinWait.SpinUntil(() => !s.Frame().Contains("text-pool draws: 0"), 2000);
 
         [Fact]
         public void Settings_AreParsedClampedStrippedAndMissingKeysWrittenBack()
