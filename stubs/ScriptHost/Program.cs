@@ -15,6 +15,7 @@ namespace ScriptHost
                 host.Do(line);
             if (host.Running)
                 host.Do("quit");
+            AppDomain.Unload(host.Domain);
             return 0;
         }
     }

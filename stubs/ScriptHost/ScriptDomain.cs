@@ -45,6 +45,9 @@ namespace ScriptHost
 
         public bool Running => running;
 
+        /// <summary>The scripts' AppDomain, which the host unloads once it has stopped them.</summary>
+        public AppDomain Domain => AppDomain.CurrentDomain;
+
         public int OutputCount => Host.OutputCount;
 
         public string[] OutputFrom(int index) => Host.OutputFrom(index);
