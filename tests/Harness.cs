@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -26,7 +27,7 @@ namespace Tests
         public ScriptDomain Host;
         public AppServer App;
 
-        public Session(bool app = true, string ini = null, string log = null)
+        public Session(bool app = true, string ini = null, int earlierRuns = 0)
         {
             string bin = AppDomain.CurrentDomain.BaseDirectory;
             Directory.CreateDirectory(Path.Combine(Root, "scripts"));
@@ -36,8 +37,17 @@ namespace Tests
                 File.Copy(Path.Combine(bin, file), Path.Combine(Root, "scripts", file));
             if (ini != null)
                 File.WriteAllText(Path.Combine(Root, "CrowdControl.ini"), ini);
-            if (log != null)
-                File.WriteAllText(LogPath, log);
+            for (int run = 0; run < earlierRuns; run++)
+            {
+                var start = new ProcessStartInfo(Path.Combine(Root, "ScriptHost.exe"))
+                    { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, WorkingDirectory = Root };
+                using (Process program = Process.Start(start))
+                {
+                    program.StandardInput.WriteLine("quit");
+                    program.StandardOutput.ReadToEnd();
+                    program.WaitForExit();
+                }
+            }
 
             if (app)
                 StartApp();
@@ -116,6 +126,7 @@ namespace Tests
         {
             if (Host.Running)
                 Host.Do("quit");
+            AppDomain.Unload(Host.Domain);
             App?.Dispose();
             try { Directory.Delete(Root, true); } catch { }
         }

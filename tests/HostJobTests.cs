@@ -67,14 +67,12 @@ namespace Tests
         [Fact]
         public void Log_IsWrittenBesideAndInTheScriptsFolderKeepingTheLastThreeSessions()
         {
-            string old = string.Concat(Enumerable.Range(1, 3).Select(i => "2020-01-01 00:00:00 : Crowd Control log started (old" + i + ")\nline " + i + "\n"));
-            using (var s = new Session(app: false, log: old))
+            using (var s = new Session(app: false, earlierRuns: 3))
             {
                 s.WaitHost("script loaded");
                 string log = s.Log;
                 Assert.Equal(3, Regex.Matches(log, "Crowd Control log started").Count);
-                Assert.DoesNotContain("old1", log);
-                Assert.Contains("line 2", log);
+                Assert.Equal(2, Regex.Matches(log, @"Clean exit marker written \(script-shutdown\)").Count);
                 Assert.Contains("loaded (109 effects)", File.ReadAllText(Path.Combine(s.Root, "scripts", "CrowdControl.log")));
             }
         }
