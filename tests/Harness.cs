@@ -124,9 +124,7 @@ namespace Tests
 
         public void Dispose()
         {
-            if (Host.Running)
-                Host.Do("quit");
-            AppDomain.Unload(Host.Domain);
+            ScriptDomain.Stop(Host);
             App?.Dispose();
             try { Directory.Delete(Root, true); } catch { }
         }

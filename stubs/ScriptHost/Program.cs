@@ -13,9 +13,7 @@ namespace ScriptHost
             string line;
             while (host.Running && (line = Console.ReadLine()) != null)
                 host.Do(line);
-            if (host.Running)
-                host.Do("quit");
-            AppDomain.Unload(host.Domain);
+            ScriptDomain.Stop(host);
             return 0;
         }
     }

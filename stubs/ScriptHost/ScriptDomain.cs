@@ -48,6 +48,14 @@ namespace ScriptHost
         /// <summary>The scripts' AppDomain, which the host unloads once it has stopped them.</summary>
         public AppDomain Domain => AppDomain.CurrentDomain;
 
+        /// <summary>Quits the scripts if they still run and unloads their AppDomain, as the host does when it stops.</summary>
+        public static void Stop(ScriptDomain host)
+        {
+            if (host.Running)
+                host.Do("quit");
+            AppDomain.Unload(host.Domain);
+        }
+
         public int OutputCount => Host.OutputCount;
 
         public string[] OutputFrom(int index) => Host.OutputFrom(index);
