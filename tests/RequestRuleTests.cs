@@ -39,6 +39,8 @@ namespace Tests
             using (var s = new Session())
             {
                 s.Expect(Success, "givemoney");
+                // A command runs between ticks, so the outcome is recorded before the resend.
+                Assert.Contains("money 60000", s.State());
                 s.Expect(Success, "again");
                 Assert.Contains("money 60000", s.State());
                 Assert.Contains("Monitor absorb completed request", s.Log);
