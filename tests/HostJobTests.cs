@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -23,8 +24,12 @@ namespace Tests
                 Assert.Contains("drawn: Crowd Control status text hidden", s.Frame());
                 Assert.Contains("subtitle: Crowd Control reconnect failed (F9)", s.Do("F9"));
                 Assert.Contains("Connected: NO", s.Frame());
+                int from = s.Host.OutputCount;
                 s.StartApp();
+                s.WaitHost("Crowd Control v2.0.6 Connected", from);
+                var watch = Stopwatch.StartNew();
                 Assert.Contains("subtitle: Crowd Control v2.0.6 Reconnected (F9)", s.Do("F9"));
+                Assert.True(watch.ElapsedMilliseconds < 1500, "stopping the monitor took " + watch.ElapsedMilliseconds + " ms");
             }
         }
 

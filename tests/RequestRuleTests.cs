@@ -14,7 +14,7 @@ namespace Tests
     public class RequestRuleTests
     {
         [Fact]
-        public void NotReady_ParksTheRequestWithOneRetryAndADuplicateGetsTheFirstsOutcome()
+        public void NotReady_ParksTheRequestWithOneRetryAndADuplicateGetsItsOwnCopysOutcome()
         {
             using (var s = new Session())
             {
@@ -22,12 +22,15 @@ namespace Tests
                 int from = s.App.ReceivedCount;
                 int first = s.App.Send("givemoney");
                 s.WaitResponse(first, from, Retry);
+                int second = s.App.Send("nosuchcode");
+                s.WaitResponse(second, from, Retry);
                 int resent = s.App.Send("again");
                 s.WaitResponse(resent, from, Retry);
                 Thread.Sleep(300);
                 s.Do("set paused off");
                 s.WaitResponse(first, from, Success);
-                s.WaitResponse(resent, from, Success);
+                s.WaitResponse(second, from, Failure);
+                s.WaitResponse(resent, from, Failure);
                 Assert.Single(s.Messages(from), m => (int)m["id"] == first && (int)m["status"] == Retry);
                 Assert.Contains("money 60000", s.State());
             }

@@ -8,8 +8,8 @@ namespace CrowdControl
 
     /// <summary>
     /// Holds the TCP link to the local interaction app and every effect that is queued, parked or
-    /// already answered. All request state is guarded by requestLock and all monitor thread state
-    /// by monitorLock.
+    /// already answered. All request state is guarded by requestLock, and starting and stopping the
+    /// monitor thread by monitorLock.
     /// </summary>
     public class ControlClient
     {
@@ -23,7 +23,7 @@ namespace CrowdControl
 
         public Queue<CrowdRequest> Requests { get; set; }
         private readonly object requestLock = new object();
-        private readonly HashSet<int> deferredDuplicateIds = new HashSet<int>();
+        private readonly Dictionary<int, string> deferredDuplicateIds = new Dictionary<int, string>();
         private readonly HashSet<string> deferredRetrySentKeys = new HashSet<string>();
         /// <summary>
         /// Final outcomes keyed by dedupe key, so a resent request gets the stored answer instead
@@ -154,9 +154,9 @@ namespace CrowdControl
                 // queue again; park this socket for one response when the current copy finishes.
                 if (IsRequestPendingLocked(dedupeKey))
                 {
-                    // Only the TCP id is kept. SendResponsesForDeferredDuplicates later answers
-                    // each of these ids with the outcome of the copy that actually ran.
-                    deferredDuplicateIds.Add(req.GetReqID());
+                    // The TCP id is kept with its dedupe key. SendResponsesForDeferredDuplicates
+                    // later answers each of these ids with the outcome of the copy that ran.
+                    deferredDuplicateIds[req.GetReqID()] = dedupeKey;
                     statDuplicates++;
                     return IncomingEffectDisposition.DuplicateRetry;
                 }
@@ -314,7 +314,8 @@ namespace CrowdControl
         }
 
         /// <summary>
-        /// The ids are copied and cleared inside the lock, and sending happens outside it, so slow
+        /// Only the ids that wait on logicalRequestId (their dedupe key) are answered. They are
+        /// copied and removed inside the lock, and sending happens outside it, so slow
         /// socket writes do not block the game thread. If Socket is null the ids are lost and never
         /// answered.
         /// </summary>
@@ -324,13 +325,16 @@ namespace CrowdControl
             string message = "",
             string logicalRequestId = null)
         {
-            int[] ids;
+            List<int> ids = new List<int>();
             lock (requestLock)
             {
-                if (deferredDuplicateIds.Count == 0) return;
-                ids = new int[deferredDuplicateIds.Count];
-                deferredDuplicateIds.CopyTo(ids);
-                deferredDuplicateIds.Clear();
+                foreach (KeyValuePair<int, string> duplicate in deferredDuplicateIds)
+                {
+                    if (duplicate.Value == logicalRequestId) ids.Add(duplicate.Key);
+                }
+
+                if (ids.Count == 0) return;
+                foreach (int id in ids) deferredDuplicateIds.Remove(id);
             }
 
             if (Socket == null)
@@ -659,15 +663,13 @@ namespace CrowdControl
                 }
             }
 
-            // Clears monitorThread only if it still points at this thread, so a newer monitor
-            // thread's reference is left in place.
-            lock (monitorLock)
+            // Only the current generation clears monitorRunning, and monitorThread only if it still
+            // points at this thread, so a newer monitor is left running. No lock is taken here:
+            // StopMonitorLocked holds monitorLock while it joins this thread.
+            if (generation == monitorGeneration)
             {
                 monitorRunning = false;
-                if (generation == monitorGeneration && ReferenceEquals(monitorThread, Thread.CurrentThread))
-                {
-                    monitorThread = null;
-                }
+                Interlocked.CompareExchange(ref monitorThread, null, Thread.CurrentThread);
             }
         }
 
