@@ -85,8 +85,7 @@ namespace CrowdControl
                 NullValueHandling = NullValueHandling.Ignore
             };
 
-            // ASCII encoding turns any non-ASCII character, for example in message, into '?'.
-            byte[] jsonPayload = Encoding.ASCII.GetBytes(JsonConvert.SerializeObject(this, serializerIgnoreNull));
+            byte[] jsonPayload = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(this, serializerIgnoreNull));
 
             // Server expects a null terminator after JSON
             byte[] outData = new byte[jsonPayload.Length + 1];

@@ -47,7 +47,7 @@ namespace CrowdControl
                 return;
 
             // Server expects a null terminator after JSON
-            SocketSendHelper.Send(socket, Encoding.ASCII.GetBytes(JsonConvert.SerializeObject(this) + "\0"));
+            SocketSendHelper.Send(socket, Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(this) + "\0"));
         }
 
         public bool TrySend(Socket socket)

@@ -38,7 +38,7 @@ namespace CrowdControl
         {
             // Default settings serialize a null message as null instead of omitting it.
             string jsonString = JsonConvert.SerializeObject(this);
-            byte[] jsonPayload = Encoding.ASCII.GetBytes(jsonString);
+            byte[] jsonPayload = Encoding.UTF8.GetBytes(jsonString);
 
             // Server expects a null terminator after JSON
             byte[] outData = new byte[jsonPayload.Length + 1];
