@@ -81,8 +81,9 @@ namespace Tests
                 int from = s.Host.OutputCount;
                 s.Expect(Success, "wantedup");
                 s.WaitHost("native 1025658450211682629(0, 5000)", from);
+                s.Do("answer 6066641905145948182 8000");
                 s.Expect(Success, "wanteddown");
-                s.WaitHost("native 665016653387336985(0, 5000)", from);
+                s.WaitHost("native 665016653387336985(0, 3000)", from);
                 s.Expect(Success, "honorbad");
                 s.WaitHost("global 1347633 = -240", from);
             }

@@ -1935,7 +1935,7 @@ namespace ExampleScript
 			if (RDR2.Game.Player.Character.CurrentVehicle != null)
 			{
 				if (RDR2.Game.Player.Character.CurrentVehicle.Velocity.Z <= 5f)
-					RDR2.Game.Player.Character.CurrentVehicle.ApplyForce(new Vector3(0.0f, 0.0f, 25.0f));
+					RDR2.Game.Player.Character.CurrentVehicle.ApplyForce(new Vector3(0.0f, 0.0f, 100.0f));
 				else
 					status = CrowdControl.CrowdResponse.Status.STATUS_RETRY;
 			}
@@ -2764,7 +2764,7 @@ namespace ExampleScript
             CrowdControl.CrowdResponse.Status status = CrowdControl.CrowdResponse.Status.STATUS_SUCCESS;
 			string message = "";
 			int currentValue = RDR2.Native.Function.Call<int>(6066641905145948182ul, RDR2.Game.Player.Handle);
-			RDR2.Native.Function.Call(665016653387336985ul, RDR2.Game.Player.Handle, currentValue + 5000);
+			RDR2.Native.Function.Call(665016653387336985ul, RDR2.Game.Player.Handle, currentValue - 5000);
 
 			return new CrowdControl.CrowdResponse(req.GetReqID(), status, message);
 		}
