@@ -53,6 +53,10 @@ namespace ScriptHost
         {
             if (host.Running)
                 host.Do("quit");
+            // Mono can crash when a domain is unloaded while a socket that its threads are closing
+            // (a connect attempt begun on the last ticks) is still being dropped by the I/O thread
+            // pool, so those threads are given a moment to end first.
+            Thread.Sleep(500);
             AppDomain.Unload(host.Domain);
         }
 
