@@ -2546,10 +2546,10 @@ namespace ExampleScript
 				status = CrowdControl.CrowdResponse.Status.STATUS_RETRY;
 				return new CrowdControl.CrowdResponse(req.GetReqID(), status, message);
 			}
-			// ToastDurationMs is 1000 here, so dur * 1000 / FPS turns frames back into
-			// milliseconds. Example: 3600 frames at 60 FPS gives 60000.
-			new CrowdControl.CrowdResponse(req.id, CrowdControl.CrowdResponse.Status.STATUS_SUCCESS, "", (int)((t.dur * ToastDurationMs) / RDR2.Game.FPS)).TrySend(CrowdControl.ControlClient.Socket);
-			return new CrowdControl.CrowdResponse(req.GetReqID(), status, message, (int)((t.dur * ToastDurationMs) / RDR2.Game.FPS));
+			// dur * 1000 / FPS turns frames back into milliseconds. Example: 3600 frames at 60 FPS
+			// gives 60000.
+			new CrowdControl.CrowdResponse(req.id, CrowdControl.CrowdResponse.Status.STATUS_SUCCESS, "", (int)((t.dur * 1000) / RDR2.Game.FPS)).TrySend(CrowdControl.ControlClient.Socket);
+			return new CrowdControl.CrowdResponse(req.GetReqID(), status, message, (int)((t.dur * 1000) / RDR2.Game.FPS));
 		}
 
 		public static CrowdControl.CrowdResponse TakeWeapon(CrowdControl.ControlClient client, CrowdControl.CrowdRequest req)
@@ -3337,10 +3337,10 @@ namespace ExampleScript
 				status = CrowdControl.CrowdResponse.Status.STATUS_RETRY;
 				return new CrowdControl.CrowdResponse(req.GetReqID(), status, message);
 			}
-			new CrowdControl.CrowdResponse(req.id, CrowdControl.CrowdResponse.Status.STATUS_SUCCESS, "", (int)((t.dur * ToastDurationMs) / RDR2.Game.FPS)).TrySend(CrowdControl.ControlClient.Socket);
+			new CrowdControl.CrowdResponse(req.id, CrowdControl.CrowdResponse.Status.STATUS_SUCCESS, "", (int)((t.dur * 1000) / RDR2.Game.FPS)).TrySend(CrowdControl.ControlClient.Socket);
 			// Health is saved after the timer starts. EndTimed for "ohko" restores it.
 			oldhealth = RDR2.Game.Player.Character.Health;
-			return new CrowdControl.CrowdResponse(req.GetReqID(), status, message, (int)((t.dur * ToastDurationMs) / RDR2.Game.FPS));
+			return new CrowdControl.CrowdResponse(req.GetReqID(), status, message, (int)((t.dur * 1000) / RDR2.Game.FPS));
 		}
 		public static CrowdControl.CrowdResponse Invin(CrowdControl.ControlClient client, CrowdControl.CrowdRequest req)
 		{
@@ -3355,9 +3355,9 @@ namespace ExampleScript
 				status = CrowdControl.CrowdResponse.Status.STATUS_RETRY;
 				return new CrowdControl.CrowdResponse(req.GetReqID(), status, message);
 			}
-			new CrowdControl.CrowdResponse(req.id, CrowdControl.CrowdResponse.Status.STATUS_SUCCESS, "", (int)((t.dur * ToastDurationMs) / RDR2.Game.FPS)).TrySend(CrowdControl.ControlClient.Socket);
+			new CrowdControl.CrowdResponse(req.id, CrowdControl.CrowdResponse.Status.STATUS_SUCCESS, "", (int)((t.dur * 1000) / RDR2.Game.FPS)).TrySend(CrowdControl.ControlClient.Socket);
 			RDR2.Game.Player.Invincible = true;
-			return new CrowdControl.CrowdResponse(req.GetReqID(), status, message, (int)((t.dur * ToastDurationMs) / RDR2.Game.FPS));
+			return new CrowdControl.CrowdResponse(req.GetReqID(), status, message, (int)((t.dur * 1000) / RDR2.Game.FPS));
 		}
 		public static CrowdControl.CrowdResponse Freeze(CrowdControl.ControlClient client, CrowdControl.CrowdRequest req)
 		{
@@ -3372,9 +3372,9 @@ namespace ExampleScript
 				status = CrowdControl.CrowdResponse.Status.STATUS_RETRY;
 				return new CrowdControl.CrowdResponse(req.GetReqID(), status, message);
 			}
-			new CrowdControl.CrowdResponse(req.id, CrowdControl.CrowdResponse.Status.STATUS_SUCCESS, "", (int)((t.dur * ToastDurationMs) / RDR2.Game.FPS)).TrySend(CrowdControl.ControlClient.Socket);
+			new CrowdControl.CrowdResponse(req.id, CrowdControl.CrowdResponse.Status.STATUS_SUCCESS, "", (int)((t.dur * 1000) / RDR2.Game.FPS)).TrySend(CrowdControl.ControlClient.Socket);
 			RDR2.Native.ENTITY.FREEZE_ENTITY_POSITION(RDR2.Game.Player.Character.Handle, true);
-			return new CrowdControl.CrowdResponse(req.GetReqID(), status, message, (int)((t.dur * ToastDurationMs) / RDR2.Game.FPS));
+			return new CrowdControl.CrowdResponse(req.GetReqID(), status, message, (int)((t.dur * 1000) / RDR2.Game.FPS));
 		}
 		public static CrowdControl.CrowdResponse Drunk(CrowdControl.ControlClient client, CrowdControl.CrowdRequest req)
 		{
@@ -3389,7 +3389,7 @@ namespace ExampleScript
 				status = CrowdControl.CrowdResponse.Status.STATUS_RETRY;
 				return new CrowdControl.CrowdResponse(req.GetReqID(), status, message);
 			}
-			new CrowdControl.CrowdResponse(req.id, CrowdControl.CrowdResponse.Status.STATUS_SUCCESS, "", (int)((t.dur * ToastDurationMs) / RDR2.Game.FPS)).TrySend(CrowdControl.ControlClient.Socket);
+			new CrowdControl.CrowdResponse(req.id, CrowdControl.CrowdResponse.Status.STATUS_SUCCESS, "", (int)((t.dur * 1000) / RDR2.Game.FPS)).TrySend(CrowdControl.ControlClient.Socket);
 			Ped player = RDR2.Game.Player.Character;
 			RDR2.Native.Function.Call(10795923819931986826ul, RDR2.Game.Player.Character.Handle, true);
 			RDR2.Native.Function.Call(15686911915870782761ul, "DRUNK_SHAKE", 1f);
@@ -3397,7 +3397,7 @@ namespace ExampleScript
 			RDR2.Native.Function.Call(4684433203668451423ul, "PlayerDrunk01");
 			RDR2.Native.Function.Call(4642313281418361555ul, RDR2.Game.Player.Character.Handle, true, 1f);
 			RDR2.Native.Function.Call(4642313281418361555ul, RDR2.Game.Player.Character.Handle, "very_drunk");
-			return new CrowdControl.CrowdResponse(req.GetReqID(), status, message, (int)((t.dur * ToastDurationMs) / RDR2.Game.FPS));
+			return new CrowdControl.CrowdResponse(req.GetReqID(), status, message, (int)((t.dur * 1000) / RDR2.Game.FPS));
 		}
 
 		public static CrowdControl.CrowdResponse Spin(CrowdControl.ControlClient client, CrowdControl.CrowdRequest req)
@@ -3411,8 +3411,8 @@ namespace ExampleScript
 				status = CrowdControl.CrowdResponse.Status.STATUS_RETRY;
 				return new CrowdControl.CrowdResponse(req.GetReqID(), status, message);
 			}
-			new CrowdControl.CrowdResponse(req.id, CrowdControl.CrowdResponse.Status.STATUS_SUCCESS, "", (int)((t.dur * ToastDurationMs) / RDR2.Game.FPS)).TrySend(CrowdControl.ControlClient.Socket);
-			return new CrowdControl.CrowdResponse(req.GetReqID(), status, message, (int)((t.dur * ToastDurationMs) / RDR2.Game.FPS));
+			new CrowdControl.CrowdResponse(req.id, CrowdControl.CrowdResponse.Status.STATUS_SUCCESS, "", (int)((t.dur * 1000) / RDR2.Game.FPS)).TrySend(CrowdControl.ControlClient.Socket);
+			return new CrowdControl.CrowdResponse(req.GetReqID(), status, message, (int)((t.dur * 1000) / RDR2.Game.FPS));
 		}
 		public static CrowdControl.CrowdResponse Shake(CrowdControl.ControlClient client, CrowdControl.CrowdRequest req)
 		{
@@ -3428,8 +3428,8 @@ namespace ExampleScript
 				return new CrowdControl.CrowdResponse(req.GetReqID(), status, message);
 			}
 			RDR2.Native.Function.Call(15686911915870782761ul, "REINFORCED_LASSO_STRUGGLE_SHAKE", 2f);
-			new CrowdControl.CrowdResponse(req.id, CrowdControl.CrowdResponse.Status.STATUS_SUCCESS, "", (int)((t.dur * ToastDurationMs) / RDR2.Game.FPS)).TrySend(CrowdControl.ControlClient.Socket);
-			return new CrowdControl.CrowdResponse(req.GetReqID(), status, message, (int)((t.dur * ToastDurationMs) / RDR2.Game.FPS));
+			new CrowdControl.CrowdResponse(req.id, CrowdControl.CrowdResponse.Status.STATUS_SUCCESS, "", (int)((t.dur * 1000) / RDR2.Game.FPS)).TrySend(CrowdControl.ControlClient.Socket);
+			return new CrowdControl.CrowdResponse(req.GetReqID(), status, message, (int)((t.dur * 1000) / RDR2.Game.FPS));
 		}
 		public static CrowdControl.CrowdResponse InfAmmo(CrowdControl.ControlClient client, CrowdControl.CrowdRequest req)
 		{
@@ -3442,12 +3442,12 @@ namespace ExampleScript
 				status = CrowdControl.CrowdResponse.Status.STATUS_RETRY;
 				return new CrowdControl.CrowdResponse(req.GetReqID(), status, message);
 			}
-			new CrowdControl.CrowdResponse(req.id, CrowdControl.CrowdResponse.Status.STATUS_SUCCESS, "", (int)((t.dur * ToastDurationMs) / RDR2.Game.FPS)).TrySend(CrowdControl.ControlClient.Socket);
+			new CrowdControl.CrowdResponse(req.id, CrowdControl.CrowdResponse.Status.STATUS_SUCCESS, "", (int)((t.dur * 1000) / RDR2.Game.FPS)).TrySend(CrowdControl.ControlClient.Socket);
 			if (RDR2.Game.Player.Character.Weapons.Current != null)
 				oldammo = RDR2.Game.Player.Character.Weapons.Current.Ammo;
 			else
 				oldammo = 0;
-			return new CrowdControl.CrowdResponse(req.GetReqID(), status, message, (int)((t.dur * ToastDurationMs) / RDR2.Game.FPS));
+			return new CrowdControl.CrowdResponse(req.GetReqID(), status, message, (int)((t.dur * 1000) / RDR2.Game.FPS));
 		}
 		public static CrowdControl.CrowdResponse InfStam(CrowdControl.ControlClient client, CrowdControl.CrowdRequest req)
 		{
@@ -3460,8 +3460,8 @@ namespace ExampleScript
 				status = CrowdControl.CrowdResponse.Status.STATUS_RETRY;
 				return new CrowdControl.CrowdResponse(req.GetReqID(), status, message);
 			}
-			new CrowdControl.CrowdResponse(req.id, CrowdControl.CrowdResponse.Status.STATUS_SUCCESS, "", (int)((t.dur * ToastDurationMs) / RDR2.Game.FPS)).TrySend(CrowdControl.ControlClient.Socket);
-			return new CrowdControl.CrowdResponse(req.GetReqID(), status, message, (int)((t.dur * ToastDurationMs) / RDR2.Game.FPS));
+			new CrowdControl.CrowdResponse(req.id, CrowdControl.CrowdResponse.Status.STATUS_SUCCESS, "", (int)((t.dur * 1000) / RDR2.Game.FPS)).TrySend(CrowdControl.ControlClient.Socket);
+			return new CrowdControl.CrowdResponse(req.GetReqID(), status, message, (int)((t.dur * 1000) / RDR2.Game.FPS));
 		}
 		public static CrowdControl.CrowdResponse InfDead(CrowdControl.ControlClient client, CrowdControl.CrowdRequest req)
 		{
@@ -3474,8 +3474,8 @@ namespace ExampleScript
 				status = CrowdControl.CrowdResponse.Status.STATUS_RETRY;
 				return new CrowdControl.CrowdResponse(req.GetReqID(), status, message);
 			}
-			new CrowdControl.CrowdResponse(req.id, CrowdControl.CrowdResponse.Status.STATUS_SUCCESS, "", (int)((t.dur * ToastDurationMs) / RDR2.Game.FPS)).TrySend(CrowdControl.ControlClient.Socket);
-			return new CrowdControl.CrowdResponse(req.GetReqID(), status, message, (int)((t.dur * ToastDurationMs) / RDR2.Game.FPS));
+			new CrowdControl.CrowdResponse(req.id, CrowdControl.CrowdResponse.Status.STATUS_SUCCESS, "", (int)((t.dur * 1000) / RDR2.Game.FPS)).TrySend(CrowdControl.ControlClient.Socket);
+			return new CrowdControl.CrowdResponse(req.GetReqID(), status, message, (int)((t.dur * 1000) / RDR2.Game.FPS));
 		}
 		public static CrowdControl.CrowdResponse Reload(CrowdControl.ControlClient client, CrowdControl.CrowdRequest req)
 		{
@@ -3487,8 +3487,8 @@ namespace ExampleScript
 				status = CrowdControl.CrowdResponse.Status.STATUS_RETRY;
 				return new CrowdControl.CrowdResponse(req.GetReqID(), status, message);
 			}
-			new CrowdControl.CrowdResponse(req.id, CrowdControl.CrowdResponse.Status.STATUS_SUCCESS, "", (int)((t.dur * ToastDurationMs) / RDR2.Game.FPS)).TrySend(CrowdControl.ControlClient.Socket);
-			return new CrowdControl.CrowdResponse(req.GetReqID(), status, message, (int)((t.dur * ToastDurationMs) / RDR2.Game.FPS));
+			new CrowdControl.CrowdResponse(req.id, CrowdControl.CrowdResponse.Status.STATUS_SUCCESS, "", (int)((t.dur * 1000) / RDR2.Game.FPS)).TrySend(CrowdControl.ControlClient.Socket);
+			return new CrowdControl.CrowdResponse(req.GetReqID(), status, message, (int)((t.dur * 1000) / RDR2.Game.FPS));
 		}
 		public static CrowdControl.CrowdResponse Pacifist(CrowdControl.ControlClient client, CrowdControl.CrowdRequest req)
 		{
@@ -3501,8 +3501,8 @@ namespace ExampleScript
 				status = CrowdControl.CrowdResponse.Status.STATUS_RETRY;
 				return new CrowdControl.CrowdResponse(req.GetReqID(), status, message);
 			}
-			new CrowdControl.CrowdResponse(req.id, CrowdControl.CrowdResponse.Status.STATUS_SUCCESS, "", (int)((t.dur * ToastDurationMs) / RDR2.Game.FPS)).TrySend(CrowdControl.ControlClient.Socket);
-			return new CrowdControl.CrowdResponse(req.GetReqID(), status, message, (int)((t.dur * ToastDurationMs) / RDR2.Game.FPS));
+			new CrowdControl.CrowdResponse(req.id, CrowdControl.CrowdResponse.Status.STATUS_SUCCESS, "", (int)((t.dur * 1000) / RDR2.Game.FPS)).TrySend(CrowdControl.ControlClient.Socket);
+			return new CrowdControl.CrowdResponse(req.GetReqID(), status, message, (int)((t.dur * 1000) / RDR2.Game.FPS));
 		}
 		public static CrowdControl.CrowdResponse SuperJump(CrowdControl.ControlClient client, CrowdControl.CrowdRequest req)
 		{
@@ -3515,8 +3515,8 @@ namespace ExampleScript
 				status = CrowdControl.CrowdResponse.Status.STATUS_RETRY;
 				return new CrowdControl.CrowdResponse(req.GetReqID(), status, message);
 			}
-			new CrowdControl.CrowdResponse(req.id, CrowdControl.CrowdResponse.Status.STATUS_SUCCESS, "", (int)((t.dur * ToastDurationMs) / RDR2.Game.FPS)).TrySend(CrowdControl.ControlClient.Socket);
-			return new CrowdControl.CrowdResponse(req.GetReqID(), status, message, (int)((t.dur * ToastDurationMs) / RDR2.Game.FPS));
+			new CrowdControl.CrowdResponse(req.id, CrowdControl.CrowdResponse.Status.STATUS_SUCCESS, "", (int)((t.dur * 1000) / RDR2.Game.FPS)).TrySend(CrowdControl.ControlClient.Socket);
+			return new CrowdControl.CrowdResponse(req.GetReqID(), status, message, (int)((t.dur * 1000) / RDR2.Game.FPS));
 		}
 
 		/// <summary>
@@ -3534,7 +3534,7 @@ namespace ExampleScript
 					if (t.paused)
 					{
 						// Inform resumption
-						new CrowdControl.CrowdResponse(t.id, CrowdControl.CrowdResponse.Status.STATUS_RESUME, "", (int)((t.dur * ToastDurationMs) / RDR2.Game.FPS)).TrySend(CrowdControl.ControlClient.Socket);
+						new CrowdControl.CrowdResponse(t.id, CrowdControl.CrowdResponse.Status.STATUS_RESUME, "", (int)((t.dur * 1000) / RDR2.Game.FPS)).TrySend(CrowdControl.ControlClient.Socket);
 						t.paused = false;
 					}
 					// Example: 900 frames is 15 s at 60 FPS. The effect ends on the tick dur
@@ -3555,7 +3555,7 @@ namespace ExampleScript
 					if (!t.paused)
 					{
 						// Inform pausation
-						new CrowdControl.CrowdResponse(t.id, CrowdControl.CrowdResponse.Status.STATUS_PAUSE, "", (int)((t.dur * ToastDurationMs) / RDR2.Game.FPS)).TrySend(CrowdControl.ControlClient.Socket);
+						new CrowdControl.CrowdResponse(t.id, CrowdControl.CrowdResponse.Status.STATUS_PAUSE, "", (int)((t.dur * 1000) / RDR2.Game.FPS)).TrySend(CrowdControl.ControlClient.Socket);
 						t.paused = true;
 					}
 				}
