@@ -450,8 +450,7 @@ namespace ExampleScript
 					else
 					{
 						RestorePlayerAttributes();
-						int maxHealth = RDR2.Game.Player.Character.MaxHealth;
-						RDR2.Game.Player.Character.Health = maxHealth;
+						RDR2.Game.Player.Character.Health = RDR2.Game.Player.Character.MaxHealth;
 					}
 					if (!targetanimal && isanimal)
 					{
@@ -890,8 +889,7 @@ namespace ExampleScript
                 if (immediateState != "ready")
                 {
                     client.DeferUntilReady(req);
-					bool sentDeferredRetry = client.TrySendDeferredRetry(req);
-					if (sentDeferredRetry)
+					if (client.TrySendDeferredRetry(req))
 					{
 						new CrowdControl.CrowdResponse(req.GetReqID(), CrowdControl.CrowdResponse.Status.STATUS_RETRY).TrySend(
 							CrowdControl.ControlClient.Socket);
@@ -1883,8 +1881,7 @@ namespace ExampleScript
 				return new CrowdControl.CrowdResponse(req.GetReqID(), CrowdControl.CrowdResponse.Status.STATUS_RETRY, message);
 			if (RDR2.Game.Player.Character.Health < RDR2.Game.Player.Character.MaxHealth)
 			{
-				int amount = RDR2.Game.Player.Character.MaxHealth;
-				RDR2.Game.Player.Character.Health = amount;
+				RDR2.Game.Player.Character.Health = RDR2.Game.Player.Character.MaxHealth;
 			}
 			else
 				status = CrowdControl.CrowdResponse.Status.STATUS_RETRY;
@@ -2498,7 +2495,7 @@ namespace ExampleScript
 					do
 					{
 						newmodel = (PedHash)animalpeds[rnd.Next(animalpeds.Length)];
-					} while ((int)(uint)newmodel == RDR2.Game.Player.Character.Model.Hash);
+					} while ((int)newmodel == RDR2.Game.Player.Character.Model.Hash);
 					// targetanimal is set before the position check, so a retry from that check
 					// leaves it set.
 					targetanimal = true;
@@ -2514,14 +2511,14 @@ namespace ExampleScript
 					do
 					{
 						newmodel = (PedHash)gangpeds[rnd.Next(gangpeds.Length)];
-					} while ((int)(uint)newmodel == RDR2.Game.Player.Character.Model.Hash);
+					} while ((int)newmodel == RDR2.Game.Player.Character.Model.Hash);
 					targetanimal = false;
 					break;
 				case "model_stranger":
 					do
 					{
 						newmodel = (PedHash)strangerpeds[rnd.Next(strangerpeds.Length)];
-					} while ((int)(uint)newmodel == RDR2.Game.Player.Character.Model.Hash);
+					} while ((int)newmodel == RDR2.Game.Player.Character.Model.Hash);
 					targetanimal = false;
 					break;
 				default:
@@ -2708,8 +2705,7 @@ namespace ExampleScript
 					}
 
 					// Sets ammo straight to the cap for the ammo type.
-					int toadd = ammo;
-					RDR2.Game.Player.Character.Weapons.Current.Ammo = toadd;
+					RDR2.Game.Player.Character.Weapons.Current.Ammo = ammo;
 				}
 				else
 					status = CrowdControl.CrowdResponse.Status.STATUS_RETRY;
@@ -2742,8 +2738,7 @@ namespace ExampleScript
 							return new CrowdControl.CrowdResponse(req.GetReqID(), status, message);
 					}
 					// Removes exactly the current ammo count for this type.
-					int toadd = RDR2.Game.Player.Character.Weapons.Current.Ammo;
-					RDR2.Native.Function.Call(13173007138390550393ul, RDR2.Game.Player.Character.Handle, (uint)RDR2.Game.Player.Character.Weapons.Current.CurrentAmmoType, toadd, 2691916518u);
+					RDR2.Native.Function.Call(13173007138390550393ul, RDR2.Game.Player.Character.Handle, (uint)RDR2.Game.Player.Character.Weapons.Current.CurrentAmmoType, RDR2.Game.Player.Character.Weapons.Current.Ammo, 2691916518u);
 				}
 				else
 					status = CrowdControl.CrowdResponse.Status.STATUS_RETRY;
