@@ -59,7 +59,7 @@ namespace ExampleScript
 		private const uint TrainModelHash = 164947977u;
 
 		static int frame = 0;
-		static int deadframe = 0;
+		static int arrestframe = 0;
 		static int oldhealth = 0;
 		static int oldarmor = 0;
 		static List<TimerEntry> timers = new List<TimerEntry>();
@@ -403,15 +403,15 @@ namespace ExampleScript
 					client.message = "";
 				}
 
-				// deadframe counts consecutive ticks under arrest. On the first tick the saved
+				// arrestframe counts consecutive ticks under arrest. On the first tick the saved
 				// player model is requested. After 130 ticks a swapped model is reverted, so the
 				// arrest finishes as the story character.
 				if (RDR2.Native.PLAYER.IS_PLAYER_BEING_ARRESTED((int)RDR2.Game.Player, true))
 				{
-					deadframe++;
-					if (deadframe == 1 && modelchange)
+					arrestframe++;
+					if (arrestframe == 1 && modelchange)
 						RDR2.Native.STREAMING.REQUEST_MODEL((uint)playermodel.Hash, true);
-					if (deadframe >= 130 && modelchange)
+					if (arrestframe >= 130 && modelchange)
 					{
 						targetmodel = playermodel;
 						modelchange = false;
@@ -419,7 +419,7 @@ namespace ExampleScript
 					}
 				}
 				else
-					deadframe = 0;
+					arrestframe = 0;
 
 				// Swap the player model once the requested model has loaded
 				if (targetmodel != null && RDR2.Game.Player.Character.CurrentVehicle == null && !RDR2.Game.Player.Character.IsOnMount && targetmodel.IsLoaded)
@@ -2654,10 +2654,10 @@ namespace ExampleScript
 							return new CrowdControl.CrowdResponse(req.GetReqID(), status, message);
 					}
 					// Removes a tenth of this type's cap, at least 1.
-					int toadd = ammo / 10;
-					if (toadd < 1)
-						toadd = 1;
-					RDR2.Native.Function.Call(13173007138390550393ul, RDR2.Game.Player.Character.Handle, (uint)RDR2.Game.Player.Character.Weapons.Current.CurrentAmmoType, toadd, 2691916518u);
+					int toremove = ammo / 10;
+					if (toremove < 1)
+						toremove = 1;
+					RDR2.Native.Function.Call(13173007138390550393ul, RDR2.Game.Player.Character.Handle, (uint)RDR2.Game.Player.Character.Weapons.Current.CurrentAmmoType, toremove, 2691916518u);
 				}
 				else
 					status = CrowdControl.CrowdResponse.Status.STATUS_RETRY;
@@ -3271,48 +3271,48 @@ namespace ExampleScript
 			unsafe
 			{
 				CrowdControl.CrowdResponse.Status status = CrowdControl.CrowdResponse.Status.STATUS_SUCCESS;
-				uint n = 0;
+				uint weather = 0;
 				switch(req.code)
 				{
 					case "sunny":
-						n = 1632247697;
+						weather = 1632247697;
 						break;
 					case "foggy":
-						n = 3592150529;
+						weather = 3592150529;
 						break;
 					case "cloudy":
-						n = 821931868;
+						weather = 821931868;
 						break;
 					case "rainy":
-						n = 1420204096;
+						weather = 1420204096;
 						break;
 					case "snowy":
-						n = 4021743606;
+						weather = 4021743606;
 						break;
 					case "blizzard":
-						n = 669657108;
+						weather = 669657108;
 						break;
 					case "thunderstorm":
-						n = 2082228755;
+						weather = 2082228755;
 						break;
 					case "sandstorm":
-						n = 2977915153;
+						weather = 2977915153;
 						break;
 				}
 				// Set the target weather
-				uint n1;
-				uint n2;
+				uint currentWeather;
+				uint nextWeather;
 				float f;
-				RDR2.Native.Function.Call(776441792054629618ul, &n1, &n2, &f);
-				// An unmatched code leaves n at 0 and is retried. A weather that is already
+				RDR2.Native.Function.Call(776441792054629618ul, &currentWeather, &nextWeather, &f);
+				// An unmatched code leaves weather at 0 and is retried. A weather that is already
 				// current or next is also retried.
-				if(n == n1 || n == n2 || n == 0)
+				if(weather == currentWeather || weather == nextWeather || weather == 0)
 				{
 					status = CrowdControl.CrowdResponse.Status.STATUS_RETRY;
 					return new CrowdControl.CrowdResponse(req.GetReqID(), status, "");
 				}
 				RDR2.Native.Function.Call(9269420620792085699ul);
-				RDR2.Native.Function.Call(6419686771189701466ul, n, 0, 1, 0, 0.0, 0);
+				RDR2.Native.Function.Call(6419686771189701466ul, weather, 0, 1, 0, 0.0, 0);
 				RDR2.Native.Function.Call(15590897156437723881ul);
 				return new CrowdControl.CrowdResponse(req.GetReqID(), status, "");
 			}
@@ -3520,11 +3520,11 @@ namespace ExampleScript
 		/// </summary>
 		public static void ProcessTimed()
 		{
-			bool doing = isReady();
+			bool ready = isReady();
 			List<TimerEntry> toremove = new List<TimerEntry>();
 			foreach (var t in timers)
 			{
-				if (doing)
+				if (ready)
 				{
 					if (t.paused)
 					{

@@ -14,7 +14,7 @@ namespace ExampleScript
         public int id;
         public bool paused;
 
-        public TimerEntry(int i, string c, int d) { id = i; code = c; dur = d; }
+        public TimerEntry(int id, string code, int dur) { this.id = id; this.code = code; this.dur = dur; }
     }
 
 }

@@ -12,7 +12,7 @@ namespace ExampleScript
         public int clip;
         public bool equipped;
 
-        public WeaponEntry(eWeapon h, int a, int c, bool e) { hash = h; ammo = a; clip = c; equipped = e; }
+        public WeaponEntry(eWeapon hash, int ammo, int clip, bool equipped) { this.hash = hash; this.ammo = ammo; this.clip = clip; this.equipped = equipped; }
     }
 
 }
