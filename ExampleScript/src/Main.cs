@@ -1260,7 +1260,7 @@ namespace ExampleScript
 			toastElement.Position = new PointF(
 				Screen.ScaledWidth - BannerRightMargin - EstimateBannerWidth(toastText),
 				BannerTopY + offset * BannerLineSpacing);
-			for (int i = 0; i < 3; i++)
+			for (int i = 0; i < BannerDrawRepeats; i++)
 				toastElement.ScaledDraw();
 		}
 
