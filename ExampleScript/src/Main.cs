@@ -3574,10 +3574,10 @@ namespace ExampleScript
 		/// <summary>
 		/// Gets the timed effect with the supplied code prefix, or null if there isn't one.
 		/// </summary>
-		public static TimerEntry GetTimedPrefix(string code)
+		public static TimerEntry GetTimedPrefix(string prefix)
 		{
             foreach (var t in timers)
-				if (t.code.StartsWith(code))
+				if (t.code.StartsWith(prefix))
 					return t;
 			return null;
         }
@@ -4052,10 +4052,10 @@ namespace ExampleScript
             {
                 ComponentsStruct intTemp = new ComponentsStruct(0);
                 ComponentsStruct intTemp1 = new ComponentsStruct(0);
-                uint nowcomp = RDR2.Native.Function.Call<uint>(8627268931001909819ul, player.Handle, component, true, (int*)&intTemp, (int*)&intTemp1);
-                if (nowcomp != 0)
+                uint componentHash = RDR2.Native.Function.Call<uint>(8627268931001909819ul, player.Handle, component, true, (int*)&intTemp, (int*)&intTemp1);
+                if (componentHash != 0)
                 {
-                    playerOldClothes.Add(nowcomp);
+                    playerOldClothes.Add(componentHash);
                 }
             }
         }
