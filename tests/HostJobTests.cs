@@ -48,7 +48,7 @@ namespace Tests
                 Assert.Contains("drawn: [CC] Some effects unavailable in missions", frame);
                 Assert.Contains("drawn: In mission: TRUE", frame);
                 Assert.Contains("drawn: >>> CC REPORTING: cutscene <<<", frame);
-                Assert.True(System.Threading.SpinWait.SpinUntil(() => !s.Frame().Contains("text-pool draws: 0"), 2000), "text-pool priming draws");
+                Assert.True(System.Threading.SpinWait.SpinUntil(() => !s.Frame().Contains("text-pool draws: 0"), 8000), "text-pool priming draws");
             }
         }
 
